@@ -27,7 +27,7 @@ internal class Program
         // routes to the installer.
         if (args.Length > 0 && args[0] is "--setup" or "--selftest" or "--unpair" or "--install-update")
             return Installer.RunAction(args);
-        if (args.Length > 0 && args[0] == "--cli") return Cli(args[1..]);
+        if (args.Length > 0 && args[0] == "--cli") return Cli(args.Skip(1).ToArray());
         if (args.Length > 1 && args[0] == "--screenshot")
             return RunInSta(() => Screenshot(args));
         return RunInSta(() => Ui(args));
@@ -167,6 +167,6 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -168,12 +168,12 @@ public sealed class Worker : BackgroundService
                                                  HttpCompletionOption.ResponseHeadersRead, stop))
             {
                 res.EnsureSuccessStatusCode();
-                await using var fs = File.Create(tmp);
+                using var fs = File.Create(tmp);
                 await res.Content.CopyToAsync(fs, stop);
             }
 
             string got;
-            await using (var fs = File.OpenRead(tmp))
+            using (var fs = File.OpenRead(tmp))
                 got = Convert.ToHexString(await SHA256.HashDataAsync(fs, stop)).ToLowerInvariant();
 
             // A hash mismatch discards the download and leaves the current executable untouched.
