@@ -37,6 +37,6 @@ if ! ss -lun | grep -q "127.0.0.1:5353 "; then
 fi
 
 stubs_down() {
-    for svc in "$SC_STUB_DIR"/*.cmd; do [ -e "$svc" ] && sc.exe delete "$(basename "$svc" .cmd)" >/dev/null; done
+    for svc in "$SC_STUB_DIR"/*.bin; do [ -e "$svc" ] && sc.exe delete "$(basename "$svc" .bin)" >/dev/null; done
     for pid in "${STARTED[@]}"; do kill "$(cat "$pid")" 2>/dev/null; rm -f "$pid"; done
 }
