@@ -47,18 +47,19 @@ public class ServiceTests : IDisposable
         Assert.True(accounts["ok"]!.GetValue<bool>(), accounts.ToJsonString());
         Assert.Contains("1101", accounts["result"]!.ToJsonString());
 
-        var recent = Queue("recent_vouchers", new JsonObject { ["count"] = 1 }, false);
-        var before = Result(recent)!["result"]!.ToJsonString();
+        var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+        var description = "آزمون سرویس " + tag;
         var post = Result(Queue("post_voucher", new JsonObject
         {
-            ["date"] = "1403/05/10", ["description"] = "آزمون سرویس",
+            ["date"] = "1403/05/10", ["description"] = description,
             ["items"] = new JsonArray(
                 new JsonObject { ["account"] = "1101", ["debit"] = 700000 },
                 new JsonObject { ["account"] = "1102", ["credit"] = 700000 }),
         }, true))!;
         Assert.True(post["ok"]!.GetValue<bool>(), post.ToJsonString());
-        Assert.NotEqual(before, Result(Queue("recent_vouchers", new JsonObject { ["count"] = 1 }, false))!["result"]!.ToJsonString());
-        Assert.Contains(AgentStatus.Load().Recent, r => r.Type == "post_voucher" && r.Ok && r.Summary.Contains("آزمون سرویس"));
+        // Committed by the service: the database now lists it.
+        Assert.Contains(tag, Result(Queue("voucher_list", new JsonObject { ["q"] = tag }, false))!["result"]!.ToJsonString());
+        Assert.Contains(AgentStatus.Load().Recent, r => r.Type == "post_voucher" && r.Ok && r.Summary.Contains(description));
 
         // A revoked token is reported, and the service waits instead of retrying fast.
         Stubs.Operator("POST", "revoke/" + agentId);
