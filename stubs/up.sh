@@ -7,7 +7,7 @@ STATE=${QUAMERO_STUBS:-/var/tmp/quamero-stubs}
 mkdir -p "$STATE"
 export SQLSTUB_PORT=1433 SQLSTUB_USER=sa SQLSTUB_PASSWORD=Stub-Pass-1 SQLSTUB_DATA=$STATE/sqldata
 export KSA_SQL_SERVER=127.0.0.1,$SQLSTUB_PORT KSA_SQL_USER=$SQLSTUB_USER KSA_SQL_PASSWORD=$SQLSTUB_PASSWORD
-export PORTAL_HTTP=http://127.0.0.1:5080 PORTAL_URL=http://127.0.0.1:5080 PORTAL_CERT=$STATE/cert/portal.pfx PORTAL_UPDATES=$STATE/updates
+export PORTAL_HTTP=http://127.0.0.1:5080 PORTAL_URL=http://127.0.0.1:5080 PORTAL_CERT=/var/tmp/quamero-cert/portal.pfx PORTAL_UPDATES=$STATE/updates
 export KSA_DNS_SERVER=127.0.0.1:5353 SC_STUB_DIR=$STATE/sc
 export PATH=$STUBS_ROOT/stubs/bin:$PATH
 STARTED=()
@@ -27,7 +27,7 @@ MC=/etc/mono/4.5/machine.config
 grep -q ApplicationConfigurationSection $MC || sed -i 's#<configSections>#&<section name="System.Windows.Forms.ApplicationConfigurationSection" type="System.Configuration.NameValueSectionHandler, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089" allowExeDefinition="MachineToApplication" requirePermission="false" />#' $MC
 
 mkdir -p "$PORTAL_UPDATES" "$SC_STUB_DIR"
-bash "$STUBS_ROOT/stubs/portal/cert.sh" "$STATE/cert" >/dev/null
+bash "$STUBS_ROOT/stubs/portal/cert.sh" /var/tmp/quamero-cert >/dev/null
 start_stub sqlserver $SQLSTUB_PORT "$STUBS_ROOT/stubs/sqlserver" SqlServerStub.dll
 start_stub portal 5080 "$STUBS_ROOT/stubs/portal" PortalStub.dll
 if ! ss -lun | grep -q "127.0.0.1:5353 "; then
