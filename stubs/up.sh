@@ -16,7 +16,7 @@ listening() { ss -ltn | grep -q "127.0.0.1:$1 "; }
 start_stub() { # name port dir dll
     listening $2 && return 0
     [ -f "$3/bin/Debug/net10.0/$4" ] || dotnet build -v q --nologo "$3" >/dev/null
-    (cd "$3" && setsid nohup dotnet "bin/Debug/net10.0/$4" >"$STATE/$1.log" 2>&1 & echo $! >"$STATE/$1.pid")
+    (cd "$3"; setsid nohup dotnet "bin/Debug/net10.0/$4" >"$STATE/$1.log" 2>&1 & echo $! >"$STATE/$1.pid")
     STARTED+=("$STATE/$1.pid")
     for _ in $(seq 1 120); do listening $2 && return 0; sleep 0.5; done
     echo "the $1 stand-in did not start: see $STATE/$1.log" >&2; return 1
