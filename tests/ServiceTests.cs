@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 
 namespace QuameRo.Tests;
@@ -33,8 +32,6 @@ public class ServiceTests : IDisposable
     {
         ["agentId"] = agentId, ["type"] = type, ["db"] = Stubs.Db, ["payload"] = payload, ["commit"] = commit,
     })!["id"]!.ToString();
-
-    static void Sc(string verb) => Process.Start(new ProcessStartInfo("sc.exe", verb + " VelverenSepidarAgent") { UseShellExecute = false })!.WaitForExit();
 
     [Fact]
     public void CommandsRoundTripThroughThePortal()
@@ -71,11 +68,11 @@ public class ServiceTests : IDisposable
     {
         var installed = Installer.InstalledExe;
         Stubs.Operator("POST", "update", new JsonObject { ["version"] = "99.0.0", ["file"] = Stubs.Exe, ["sha256"] = new string('0', 64) });
-        Sc("stop"); Sc("start");
+        Installer.Sc("stop"); Installer.Sc("start");
         Assert.True(Stubs.Eventually(() => AgentStatus.Load().Recent.Any(r => r.Type == "update" && !r.Ok)));
 
         Stubs.Operator("POST", "update", new JsonObject { ["version"] = "99.0.0", ["file"] = Stubs.Exe });
-        Sc("stop"); Sc("start");
+        Installer.Sc("stop"); Installer.Sc("start");
         Assert.True(Stubs.Eventually(() => AgentStatus.Load().Recent.Any(r => r.Type == "update" && r.Ok)));
         Stubs.Operator("DELETE", "update");
         // The old build was moved aside, the checked download took its place, and cmd.exe restarted the service.

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -35,18 +34,6 @@ static class Stubs
     }
 
     public static string Exe => typeof(Worker).Assembly.Location;
-
-    /// <summary>Runs QuameRo.exe under mono with the test's environment, as the README's start command does.</summary>
-    public static (int Code, string Out) Run(params string[] args)
-    {
-        var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output + err.Result);
-    }
 
     /// <summary>Waits up to the given seconds for a condition that another process brings about.</summary>
     public static bool Eventually(Func<bool> condition, int seconds = 60)
