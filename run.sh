@@ -19,6 +19,8 @@ cfg.update(SiteUrl=site, SqlServer=server, SqlServerSource="user", SqlUser=user,
 if enc: cfg["SqlPasswordEnc"] = enc
 json.dump(cfg, open(path, "w"), indent=2)
 PY
+# So the program finds its SQL Server in that config; the override, which bypasses discovery, stays the tests'.
+unset KSA_SQL_SERVER KSA_SQL_USER KSA_SQL_PASSWORD
 
 case "${1:-}" in --service|--cli|--setup|--selftest|--unpair|--install-update) ;; *)
     if [ -z "${DISPLAY:-}" ]; then

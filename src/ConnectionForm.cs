@@ -87,7 +87,7 @@ sealed class ConnectionForm : Form
         _result.SetBounds(18, 66, cw - 36, 74); _result.TextAlign = ContentAlignment.TopRight;
         _code.SetBounds(cw - 18 - 200, 66, 200, 32);
         _code.Font = new Font("Consolas", 14f, FontStyle.Bold); _code.TextAlign = HorizontalAlignment.Center; _code.RightToLeft = RightToLeft.No;
-        _code.CharacterCasing = CharacterCasing.Upper; _code.MaxLength = 20;// _code.PlaceholderText = "XXXX-XXXX";
+        _code.CharacterCasing = CharacterCasing.Upper; _code.MaxLength = 20; // _code.PlaceholderText = "XXXX-XXXX";
         _code.Visible = false;
         _code.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; PairByCode(); } };
         _codeBtn.SetBounds(cw - 18 - 200 - 10 - 110, 64, 110, 36);
