@@ -1,10 +1,10 @@
 #!/bin/bash
-# The start command: builds QuameRo.exe when missing, starts the stand-ins (stubs/up.sh), points the config at them,
+# The start command: builds QuameRo.exe (and the user32 stand-in) when missing, starts the stand-ins (stubs/up.sh), points the config at them,
 # and runs the program under mono with the given arguments (none: the main window).
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 EXE=$ROOT/src/bin/Debug/net48/QuameRo.exe
-[ -f "$EXE" ] || dotnet build -v q --nologo "$ROOT/src" >/dev/null
+[ -f "$EXE" ] && [ -f "${EXE%/*}/libuser32.so" ] || dotnet build -v q --nologo "$ROOT/src" >/dev/null
 source "$ROOT/stubs/up.sh"
 
 # The portal and the SQL login live in the machine's config, as an administrator would set them (the password DPAPI-protected).
