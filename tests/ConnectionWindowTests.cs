@@ -106,6 +106,23 @@ public class ConnectionWindowTests
     }
 
     [Fact]
+    public void Connect_this_system_pairs_through_the_sites_page()
+    {
+        Stubs.FreshConfig();
+        try
+        {
+            OnWindow(async f =>
+            {
+                // The main window's page (the portal stand-in's, signed in) answers with a pairing code of its account.
+                Click(f, "وصل کردن این سیستم");
+                await Answer("OK");
+                await Until(() => Shows(f, "حساب کاریا: شرکت آزمایشی"), "the signed-in account");
+            });
+        }
+        finally { Unpair(); }
+    }
+
+    [Fact]
     public void Test_connection_shows_the_self_tests_steps()
     {
         Stubs.FreshConfig();

@@ -1,5 +1,6 @@
-// Stands in for the web portal (a host this machine lacks): the agent API, pairing, updates and /login,
-// plus an operator API (stand-in only) to make codes, queue commands and read results. State is in memory.
+// Stands in for the web portal (a host this machine lacks): the agent API, pairing, updates, /login and the signed-in
+// page with its part of the web view's messages, plus an operator API (stand-in only) to make codes, queue commands and
+// read results. State is in memory.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -90,12 +91,22 @@ app.MapGet(A + "download", () => Offer() is { } o
     ? Results.File(Path.GetFullPath(o.File), "application/octet-stream") : Results.NotFound());
 app.MapGet("/login", () => Results.Content("<!doctype html><title>Portal</title><p>Login</p>", "text/html"));
 
-app.MapPost("/operator/codes", (JsonObject? body) =>
+string NewCode(string account)
 {
     var code = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 8).Insert(4, "-");
-    codes[code] = body?["accountName"]?.ToString() ?? "شرکت آزمایشی";
-    return Results.Json(new JsonObject { ["code"] = code });
-});
+    codes[code] = account;
+    return code;
+}
+const string SignedIn = "شرکت آزمایشی"; // the account the site's page is signed in to
+
+// The signed-in page the agent's web view shows. POST / plays its script's part of the web messages: it answers
+// the messages the page posts back, one JSON a line; pair-request gets a fresh pairing code for the signed-in account.
+app.MapGet("/", () => Results.Content($"<!doctype html><title>کاریا</title><h1>کاریا</h1><p>وارد شده با حساب «{SignedIn}»</p>", "text/html; charset=utf-8"));
+app.MapPost("/", (JsonObject message) => Results.Text(message["type"]?.ToString() == "pair-request"
+    ? new JsonObject { ["type"] = "pair", ["code"] = NewCode(SignedIn) }.ToJsonString() + "\n" : "", "application/json"));
+
+app.MapPost("/operator/codes", (JsonObject? body) =>
+    Results.Json(new JsonObject { ["code"] = NewCode(body?["accountName"]?.ToString() ?? SignedIn) }));
 app.MapPost("/operator/commands", (JsonObject body) =>
 {
     var id = body["agentId"]?.ToString();
