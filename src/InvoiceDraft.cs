@@ -56,7 +56,7 @@ public sealed record InvoiceDraft(DateTime Date, int CustomerId, int FiscalYearI
     public System.Text.Json.Nodes.JsonObject Preview() => new()
     {
         ["status"] = "requires_validation", ["committed"] = false, ["operation"] = "sales_invoice", ["separateVoucherRequested"] = false,
-        ["date"] = Date.ToString("yyyy-MM-dd"), ["currency"] = "IRR", ["customerId"] = CustomerId, ["fiscalYearId"] = FiscalYearId, ["saleTypeId"] = SaleTypeId,
+        ["date"] = Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["currency"] = "IRR", ["customerId"] = CustomerId, ["fiscalYearId"] = FiscalYearId, ["saleTypeId"] = SaleTypeId,
         ["lineCount"] = Lines.Count, ["total"] = Total,
         ["note"] = "اطلاعات فاکتور اعتبارسنجی شد؛ هنوز هیچ فاکتور، سند یا گردش انباری ثبت نشده است. ثبت نهایی این نسخه نیازمند تایید تطبیق با نرم افزار حسابداری است."
     };

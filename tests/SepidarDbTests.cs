@@ -76,6 +76,12 @@ public class SepidarDbTests
         };
         Assert.Equal(3000000m, D(Run("invoice_prepare", Invoice(1))["total"]));
         Assert.Contains("کالا", Refused("invoice_prepare", Invoice(9)));
+
+        // The preview keeps the Gregorian date it validated, whatever calendar the thread's culture uses.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+        try { Assert.Equal("2024-05-01", Run("invoice_prepare", Invoice(1))["date"]!.ToString()); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
