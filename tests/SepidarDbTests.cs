@@ -74,14 +74,16 @@ public class SepidarDbTests
             ["date"] = "2024-05-01", ["currency"] = "IRR", ["customerId"] = 1, ["fiscalYearId"] = 2, ["saleTypeId"] = 1,
             ["items"] = new JsonArray(new JsonObject { ["itemId"] = item, ["stockId"] = 1, ["quantity"] = 2, ["fee"] = 1500000 }),
         };
-        Assert.Equal(3000000m, D(Run("invoice_prepare", Invoice(1))["total"]));
-        Assert.Contains("کالا", Refused("invoice_prepare", Invoice(9)));
-
         // The preview keeps the Gregorian date it validated, whatever calendar the thread's culture uses.
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
-        try { Assert.Equal("2024-05-01", Run("invoice_prepare", Invoice(1))["date"]!.ToString()); }
+        try
+        {
+            var preview = Run("invoice_prepare", Invoice(1));
+            Assert.Equal((3000000m, "2024-05-01"), (D(preview["total"]), preview["date"]!.ToString()));
+        }
         finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Contains("کالا", Refused("invoice_prepare", Invoice(9)));
     }
 
     [Fact]
