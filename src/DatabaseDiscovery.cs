@@ -68,12 +68,12 @@ public static class DatabaseDiscovery
                 // configured server, so an incomplete or ambiguous scan never moves the agent.
                 var (selection, ttl) = scan.Status switch
                 {
-                    "configured_recognized" =>
+                    DiscoveryStatus.ConfiguredRecognized =>
                         (new EndpointSelection(configured, scan.Status, null), CacheConfiguredOk),
-                    "fallback_selected" when scan.HasConfidentSelection =>
+                    DiscoveryStatus.FallbackSelected when scan.HasConfidentSelection =>
                         (new EndpointSelection(scan.SelectedServer, scan.Status,
                             scan.SelectedCandidate?.Recognized.Select(x => x.Name).ToArray()), CacheFallback),
-                    "explicit_unreachable" or "explicit_not_recognized" =>
+                    DiscoveryStatus.ExplicitUnreachable or DiscoveryStatus.ExplicitNotRecognized =>
                         (new EndpointSelection(configured, scan.Status, null), CacheExplicit),
                     // A fallback that this pass could not complete (budget, registry
                     // failure or an unreadable candidate) is never "confident" — connect
@@ -91,7 +91,7 @@ public static class DatabaseDiscovery
             {
                 // This is also cached, for 1 minute. Repeated calls after a failure reuse the
                 // configured server instead of rescanning on every call.
-                var result = new EndpointSelection(configured, "discovery_error", null);
+                var result = new EndpointSelection(configured, DiscoveryStatus.Error, null);
                 _cache = (fingerprint, DateTime.UtcNow + CacheExplicit, result);
                 return result;
             }
@@ -128,8 +128,8 @@ public static class DatabaseDiscovery
         // A server that is reachable but has no recognized database counts the same as an
         // unreachable one here. Only Recognized decides.
         bool configuredRecognized = first.Recognized.Count > 0;
-        if (configuredRecognized) report.Status = "configured_recognized";
-        else if (report.ExplicitEndpoint) report.Status = first.Reachable ? "explicit_not_recognized" : "explicit_unreachable";
+        if (configuredRecognized) report.Status = DiscoveryStatus.ConfiguredRecognized;
+        else if (report.ExplicitEndpoint) report.Status = first.Reachable ? DiscoveryStatus.ExplicitNotRecognized : DiscoveryStatus.ExplicitUnreachable;
 
         // Other instances are looked at for a full scan, or when the configured server
         // has nothing recognized and was not named explicitly by an admin.
@@ -176,7 +176,7 @@ public static class DatabaseDiscovery
         if (fallbackConfirmation)
         {
             if (otherWithRecognized.Count == 0)
-                report.Status = "no_recognized_database";
+                report.Status = DiscoveryStatus.NoRecognizedDatabase;
             else
             {
                 // Registry order is already the documented priority order
@@ -184,7 +184,7 @@ public static class DatabaseDiscovery
                 report.SelectedServer = otherWithRecognized[0].Server;
                 // With several matches, the server chosen is still the first in registry order. It
                 // is recorded for the report only; Resolve does not follow an ambiguous status.
-                report.Status = otherWithRecognized.Count == 1 ? "fallback_selected" : "fallback_ambiguous";
+                report.Status = otherWithRecognized.Count == 1 ? DiscoveryStatus.FallbackSelected : DiscoveryStatus.FallbackAmbiguous;
             }
         }
 

@@ -117,7 +117,7 @@ public sealed class DiscoveryReport
     ///   explicit_unreachable   — an admin named a server and it could not be reached
     ///   explicit_not_recognized — an admin named a server and it has no recognized database
     /// </summary>
-    public string Status { get; set; } = "no_recognized_database";
+    public string Status { get; set; } = DiscoveryStatus.NoRecognizedDatabase;
     /// <summary>
     /// It starts as the configured server. Only a fallback changes it, to the first other instance
     /// with recognized databases.
@@ -131,10 +131,10 @@ public sealed class DiscoveryReport
     /// within its limits and every other candidate was read without error.
     /// </summary>
     public bool HasConfidentSelection =>
-        (Status == "fallback_selected"
+        (Status == DiscoveryStatus.FallbackSelected
             && !BudgetExhausted && !InstanceLimitReached && RegistryError is null
             && Candidates.Skip(1).All(c => !c.Truncated && c.Error is null && c.DatabaseErrors.Count == 0))
-        || Status == "configured_recognized";
+        || Status == DiscoveryStatus.ConfiguredRecognized;
     /// <summary>The candidate named by <see cref="SelectedServer"/>, if the scan got that far.</summary>
     public DatabaseProbe? SelectedCandidate =>
         Candidates.FirstOrDefault(c => DatabaseDiscovery.SameServer(c.Server, SelectedServer));
@@ -146,14 +146,14 @@ public sealed class DiscoveryReport
     /// <summary>The admin-facing explanation of <see cref="Status"/>, in Persian.</summary>
     public string Message => Status switch
     {
-        "configured_recognized" => "دیتابیس حسابداری روی نمونهٔ SQL تنظیم‌شده شناسایی شد.",
-        "fallback_selected" when HasConfidentSelection =>
+        DiscoveryStatus.ConfiguredRecognized => "دیتابیس حسابداری روی نمونهٔ SQL تنظیم‌شده شناسایی شد.",
+        DiscoveryStatus.FallbackSelected when HasConfidentSelection =>
             "نمونهٔ SQL تنظیم‌شده در دسترس نبود یا دیتابیس حسابداری شناخته‌شده نداشت؛ نمونهٔ محلی دیگری با دیتابیس شناخته‌شده انتخاب شد.",
-        "fallback_selected" => "یک نمونهٔ محتمل پیدا شد ولی جستجو کامل نشده است؛ اتصال خودکار انجام نشد. گزارش جستجو را بررسی کنید.",
-        "fallback_ambiguous" => "چند نمونهٔ SQL روی این سیستم دیتابیس حسابداری شناخته‌شده دارند؛ انتخاب خودکار انجام نشد و تایید لازم است.",
-        "explicit_unreachable" => "نمونهٔ SQL که صریحاً تنظیم شده در دسترس نیست؛ نمونهٔ دیگری خودکار انتخاب نمی‌شود.",
-        "explicit_not_recognized" => "نمونهٔ SQL که صریحاً تنظیم شده دیتابیس حسابداری شناخته‌شده ندارد؛ نمونهٔ دیگری خودکار انتخاب نمی‌شود.",
-        "discovery_error" => "خطای پیش‌بینی‌نشده در جستجوی دیتابیس حسابداری.",
+        DiscoveryStatus.FallbackSelected => "یک نمونهٔ محتمل پیدا شد ولی جستجو کامل نشده است؛ اتصال خودکار انجام نشد. گزارش جستجو را بررسی کنید.",
+        DiscoveryStatus.FallbackAmbiguous => "چند نمونهٔ SQL روی این سیستم دیتابیس حسابداری شناخته‌شده دارند؛ انتخاب خودکار انجام نشد و تایید لازم است.",
+        DiscoveryStatus.ExplicitUnreachable => "نمونهٔ SQL که صریحاً تنظیم شده در دسترس نیست؛ نمونهٔ دیگری خودکار انتخاب نمی‌شود.",
+        DiscoveryStatus.ExplicitNotRecognized => "نمونهٔ SQL که صریحاً تنظیم شده دیتابیس حسابداری شناخته‌شده ندارد؛ نمونهٔ دیگری خودکار انتخاب نمی‌شود.",
+        DiscoveryStatus.Error => "خطای پیش‌بینی‌نشده در جستجوی دیتابیس حسابداری.",
         _ => "هیچ دیتابیس حسابداری شناخته‌شده‌ای روی نمونه‌های SQL این سیستم پیدا نشد. دیتابیس‌های دیگر فقط گزارش می‌شوند و خودکار انتخاب نمی‌شوند.",
     };
 

@@ -124,7 +124,7 @@ static class Installer
         {
             var report = DatabaseDiscovery.Scan(cfg, true);
             // Only a confident fallback is kept; anything else is left for an admin to decide.
-            bool found = report.Status == "fallback_selected" && report.HasConfidentSelection;
+            bool found = report.Status == DiscoveryStatus.FallbackSelected && report.HasConfidentSelection;
             if (found) { cfg.SetDiscoveredServer(report.SelectedServer); cfg.Save(); }
             Step("نرم‌افزار حسابداری", found, DatabaseDiscovery.Short(e) + "\n" + report.ToText());
         }
