@@ -41,11 +41,11 @@ public sealed class AgentConfig
         // never rewritten here.
         var path = File.Exists(FilePath) ? FilePath : legacyPath;
         if (!File.Exists(path)) return new AgentConfig();
-        var journal = File.ReadAllText(path);
-        var config = JsonSerializer.Deserialize<AgentConfig>(journal) ?? new AgentConfig();
+        var json = File.ReadAllText(path);
+        var config = JsonSerializer.Deserialize<AgentConfig>(json) ?? new AgentConfig();
         // Token and SqlPassword are JsonIgnore, so plaintext keys are not loaded. Re-saving
         // rewrites the file without them; the values are dropped rather than protected.
-        if (path == FilePath && HasPlaintextSecrets(journal))
+        if (path == FilePath && HasPlaintextSecrets(json))
         {
             // A failed rewrite still returns the loaded config.
             try { config.Save(); } catch { }

@@ -12,10 +12,10 @@ public static class Jalali
         if (parts.Length != 3) throw new AgentError("تاریخ نامعتبر: " + s);
         try
         {
-            int a = int.Parse(Digits(parts[0])), m = int.Parse(Digits(parts[1])), d = int.Parse(Digits(parts[2]));
+            int y = int.Parse(Digits(parts[0])), m = int.Parse(Digits(parts[1])), d = int.Parse(Digits(parts[2]));
             // A first part below 1700 is read as a Persian year, otherwise as Gregorian.
             // 1402/05/10 is Persian and 2023/08/01 is Gregorian.
-            return a < 1700 ? Pc.ToDateTime(a, m, d, 0, 0, 0, 0) : new DateTime(a, m, d);
+            return y < 1700 ? Pc.ToDateTime(y, m, d, 0, 0, 0, 0) : new DateTime(y, m, d);
         }
         catch { throw new AgentError("تاریخ نامعتبر: " + s); }
     }
