@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace QuameRo;

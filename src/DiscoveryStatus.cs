@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Data.SqlClient;
-
 namespace QuameRo;
 
 /// <summary>
